@@ -1,0 +1,4 @@
+namespace AspNetCore
+{
+    using LordetixTechnologies.BloggerDotCore;
+}
