@@ -43,6 +43,7 @@ namespace BloggerDotCore
                 option.UseSqlServer(Configuration.GetConnectionString("ConnectionString"), b => b.MigrationsAssembly("BloggerDotCore"));
             },
             ServiceLifetime.Transient, ServiceLifetime.Scoped);
+            services.AddTransient<LordetixTechnologies.BloggerDotCore.Data.Database>(option => option.GetService<ApplicationDataContext>());
 
             services.AddSignalR(option =>  // add signalr
             {
@@ -115,9 +116,9 @@ namespace BloggerDotCore
                 {
                     policy.Requirements.Add(new CustomPageAuthorization());
                 });
-                options.AddPolicy("NorridexPagePolicy", policy =>
+                options.AddPolicy("DordPagePolicy", policy =>
                 {
-                    policy.Requirements.Add(new NorridexPageAuthorization());
+                    policy.Requirements.Add(new DordPageAuthorization());
                 });
             });
 

@@ -15,7 +15,7 @@ using System.Linq;
 using System.Text.Json;
 using LordetixTechnologies.Extension;
 using Admin;
-using LordetixTechnologies.BloggerDotCore.Services;
+using LordetixTechnologies.BloggerDotCore.Service;
 
 namespace BloggerDotCore.Controllers
 {
@@ -470,7 +470,7 @@ namespace BloggerDotCore.Controllers
                                     FileType = FileModel.FileType(filename),
                                 };
 
-                                if (addMedia.File != null && FileModel.FileType(addMedia.File.Name) == "Image")
+                                if (addMedia.File != null && FileModel.FileType(addMedia.File.FileName) == "Image")
                                 {
                                     fileMeta.Poster = ImageExtension.ConvertToImageBase64(addMedia.File.OpenReadStream().GetByteImage());
                                 }
