@@ -11,10 +11,15 @@ namespace BloggerDotCore.Models
         {
         }
 
+        /// <summary>
+        /// The setting that names who may open the page.
+        /// </summary>
+        protected virtual string RoleKey => "CustomPageRole";
+
         protected override Task HandleRequirementAsync(AuthorizationHandlerContext context, CustomPageAuthorization requirement)
         {
             var jsonFilePath = System.IO.Path.Combine(Environment.CurrentDirectory, "appsettings.json");
-            var getData = bloggerCore.Configuration.Get<bloggerCore.Settings>("CustomPageRole", jsonFilePath);
+            var getData = bloggerCore.Configuration.Get<bloggerCore.Settings>(RoleKey, jsonFilePath);
             var permission = getData.Result.ToString();
             var isAuth = context.User.Identity.IsAuthenticated;
             var isAdmin = context.User.IsInRole("Admin");

@@ -1,4 +1,5 @@
 using LordetixTechnologies.BloggerDotCore.Data;
+using LordetixTechnologies.Extension;
 using Microsoft.Extensions.Hosting;
 using System.Collections.Generic;
 using System.IO;
@@ -119,19 +120,7 @@ namespace LordetixTechnologies.BloggerDotCore
             {
                 return node;
             }
-            var element = value.GetValue<JsonElement>();
-            switch (element.ValueKind)
-            {
-                case JsonValueKind.String:
-                    return element.GetString();
-                case JsonValueKind.Number:
-                    return element.TryGetInt64(out long number) ? number : element.GetDouble();
-                case JsonValueKind.True:
-                case JsonValueKind.False:
-                    return element.GetBoolean();
-                default:
-                    return null;
-            }
+            return value.GetValue<JsonElement>().ToValue();
         }
     }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using LordetixTechnologies.Extension;
 
 namespace LordetixTechnologies.EntityFramework.Interface
 {
@@ -89,22 +90,7 @@ namespace LordetixTechnologies.EntityFramework
         /// </summary>
         private static object Value(object value)
         {
-            if (value is not JsonElement element)
-            {
-                return value;
-            }
-            switch (element.ValueKind)
-            {
-                case JsonValueKind.String:
-                    return element.GetString();
-                case JsonValueKind.Number:
-                    return element.TryGetInt64(out long number) ? number : element.GetDouble();
-                case JsonValueKind.True:
-                case JsonValueKind.False:
-                    return element.GetBoolean();
-                default:
-                    return null;
-            }
+            return value is JsonElement element ? element.ToValue() : value;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 
 namespace LordetixTechnologies.Extension
 {
@@ -20,6 +21,28 @@ namespace LordetixTechnologies.Extension
         public static string StringLength(this string text, int length)
         {
             return text.Length > length ? text.Substring(0, length) : text;
+        }
+    }
+
+    public static class JsonExtension
+    {
+        /// <summary>
+        /// The plain value of a JSON element: text, number, true or false; null otherwise.
+        /// </summary>
+        public static object ToValue(this JsonElement element)
+        {
+            switch (element.ValueKind)
+            {
+                case JsonValueKind.String:
+                    return element.GetString();
+                case JsonValueKind.Number:
+                    return element.TryGetInt64(out long number) ? number : element.GetDouble();
+                case JsonValueKind.True:
+                case JsonValueKind.False:
+                    return element.GetBoolean();
+                default:
+                    return null;
+            }
         }
     }
 
