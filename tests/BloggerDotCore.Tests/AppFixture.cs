@@ -27,11 +27,7 @@ public class AppFixture : WebApplicationFactory<Startup>
 
     public AppFixture()
     {
-        var repo = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(repo, "stubs")))
-        {
-            repo = Path.GetDirectoryName(repo);
-        }
+        var repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile()), "..", ".."));
         Root = Path.Combine(Path.GetTempPath(), "blog-tests-" + Guid.NewGuid().ToString("N"));
         Copy(Path.Combine(repo, "001_BloggerDotCore", "src"), Root);
         MailDir = Path.Combine(Root, "mails");
@@ -134,6 +130,8 @@ public class AppFixture : WebApplicationFactory<Startup>
     public string[] Mails() => Directory.Exists(MailDir)
         ? Directory.GetFiles(MailDir).Order().Select(f => File.ReadAllText(f).Replace("=\r\n", "").Replace("=3D", "=")).ToArray()
         : Array.Empty<string>();
+
+    private static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
 
     private static int FreePort()
     {

@@ -1,0 +1,191 @@
+using Admin;
+using Client;
+using System.Net;
+using System.Text.Json;
+using LordetixTechnologies.BloggerDotCore;
+using LordetixTechnologies.BloggerDotCore.Data;
+
+namespace BloggerDotCore.Tests;
+
+[Collection("app")]
+public class PublicSiteTests(AppFixture app)
+{
+    private static string Id() => Guid.NewGuid().ToString("N")[..8];
+
+    private async Task<Label> NewPost(string title, string label)
+    {
+        await app.Service<IAdmin>().PublishPost(label, title, "<p>Body <b>" + title + "</b></p>", "author");
+        return (await app.Service<IClient>().SearchPost(title)).First();
+    }
+
+    private static string Link(Label label) => "/" + Uri.EscapeDataString(label.Name) + "/" + Uri.EscapeDataString(label.Post.Title) + "/" + label.PostId;
+
+    private static Task<HttpResponseMessage> Post(HttpClient client, Label page, string url, Dictionary<string, string> fields) => AppFixture.PostForm(client, Link(page), url, fields);
+
+    [Fact]
+    public async Task HomeListsPublishedPostsByLinkAndThePostShowsItsHtml()
+    {
+        var id = Id();
+        await app.Service<IAdmin>().SavePost("news" + id, "Draft " + id, "<p>d</p>", "author");
+        var post = await NewPost("Spaced a/b? & c " + id, "news " + id);
+
+        var home = await app.Browser().GetStringAsync("/");
+        Assert.Contains("href=\"" + Link(post) + "\"", home);
+        Assert.DoesNotContain("Draft " + id, home);
+
+        var page = await app.Browser().GetStringAsync(Link(post));
+        Assert.Contains("<b>Spaced a/b? & c " + id + "</b>", page);
+    }
+
+    [Fact]
+    public async Task SearchFindsTitlesSiteWideOrInOneLabelAndAnEmptySearchGoesToError()
+    {
+        var id = Id();
+        var a = await NewPost("Find " + id + " one", "la" + id);
+        await NewPost("Find " + id + " two", "lb" + id);
+        await app.Service<IAdmin>().SavePost("la" + id, "Find " + id + " draft", "<p>d</p>", "author");
+        var client = app.Browser();
+
+        var all = await (await Post(client, a, "/", new() { ["Title"] = id })).Content.ReadAsStringAsync();
+        Assert.Contains("Find " + id + " one", all);
+        Assert.Contains("Find " + id + " two", all);
+        Assert.DoesNotContain(id + " draft", all);
+
+        var inLabel = await (await Post(client, a, "/label/la" + id, new() { ["Title"] = id })).Content.ReadAsStringAsync();
+        Assert.Contains("Find " + id + " one", inLabel);
+        Assert.DoesNotContain("Find " + id + " two", inLabel);
+
+        var empty = await Post(client, a, "/", new() { ["Title"] = "" });
+        Assert.Equal("/home/error", empty.Headers.Location.ToString());
+    }
+
+    [Fact]
+    public async Task LabelShowsThirtyPostsAPageWithPageLinks()
+    {
+        var label = "bulk" + Id();
+        for (var i = 1; i <= 31; i++)
+        {
+            await app.Service<IAdmin>().PublishPost(label, label + " item " + i + ".", "<p>b</p>", "author");
+        }
+        var client = app.Browser();
+
+        var first = await client.GetStringAsync("/label/" + label);
+        Assert.Equal(30, first.Split("<article>").Length - 1);
+        Assert.Contains("href=\"/" + label + "/page/2\"", first);
+        Assert.DoesNotContain("item 1.", first);
+
+        var second = await client.GetStringAsync("/" + label + "/page/2");
+        Assert.Equal(1, second.Split("<article>").Length - 1);
+        Assert.Contains("item 1.", second);
+    }
+
+    [Fact]
+    public async Task CommentIsStoredAndShownOnThePostAndOneOnAMissingPostGoesToError()
+    {
+        var post = await NewPost("Talk " + Id(), "talk");
+        var client = app.Browser();
+
+        var response = await Post(client, post, "/home/postcomment", new() { ["PostId"] = post.PostId, ["Name"] = "Ann", ["Content"] = "Nice one" });
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var page = await client.GetStringAsync(response.Headers.Location);
+        Assert.Contains("Comments (1)", page);
+        Assert.Contains("Nice one", page);
+
+        var missing = await Post(client, post, "/home/postcomment", new() { ["PostId"] = "missing", ["Name"] = "Ann", ["Content"] = "x" });
+        Assert.Equal("/home/error", missing.Headers.Location.ToString());
+    }
+
+    [Fact]
+    public async Task PublishedPageOpensAndADraftPageDoesNot()
+    {
+        var id = Id();
+        var admin = app.Service<IAdmin>();
+        await admin.PublishPage("About " + id, "<h2>Hi " + id + "</h2>");
+        await admin.SavePage("Hidden " + id, "<p>h</p>");
+        var published = (await admin.GetPageByName("About " + id)).First();
+        var draft = (await admin.GetPageByName("Hidden " + id)).First();
+
+        var page = await app.Browser().GetStringAsync("/page/" + Uri.EscapeDataString(published.Title) + "/" + published.Id);
+        Assert.Contains("<h2>Hi " + id + "</h2>", page);
+
+        var hidden = await app.Browser().GetAsync("/page/Hidden/" + draft.Id);
+        Assert.Equal("/home/error", hidden.Headers.Location.ToString());
+    }
+
+    [Fact]
+    public async Task ContactUsReachesTheInboxAndSubscribeKeepsAnAddressOnce()
+    {
+        var id = Id();
+        var post = await NewPost("Contact " + id, "contact");
+        var client = app.Browser();
+
+        var sent = await Post(client, post, "/home/contactus", new() { ["Email"] = "v@mail.test", ["Subject"] = "Hello " + id, ["Message"] = "m" });
+        Assert.Equal("success", await sent.Content.ReadAsStringAsync());
+        var hub = await app.Hub(await app.SignIn("Admin"), "/messagehub");
+        var inbox = new TaskCompletionSource<List<ViewMessage>>();
+        hub.On<List<ViewMessage>, string>("Messages", (messages, error) => inbox.SetResult(messages));
+        await hub.InvokeAsync("SearchByLabel", "Inbox");
+        Assert.Contains(await inbox.Task.WaitAsync(TimeSpan.FromSeconds(10)), x => x.Subject == "Hello " + id);
+
+        var email = id + "@mail.test";
+        for (var i = 0; i < 2; i++)
+        {
+            var subscribed = await Post(client, post, "/home/subscribe", new() { ["Email"] = email });
+            Assert.Equal("success", await subscribed.Content.ReadAsStringAsync());
+        }
+        Assert.Equal(1, app.Service<Database>().Subscribers.Count(x => x.Email == email));
+    }
+
+    [Fact]
+    public async Task MobileRoutesAnswerJson()
+    {
+        var id = Id();
+        var post = await NewPost("Mobile " + id, "mobile");
+        var client = app.Browser();
+
+        Assert.Contains("Mobile " + id, await client.GetStringAsync("/mobile/getmobile/150/posts"));
+        Assert.StartsWith("[", await client.GetStringAsync("/mobile/getmobile/5/pages"));
+        var found = await Post(client, post, "/mobile/getmobile/5/searchpost", new() { ["Title"] = id });
+        Assert.Equal(post.PostId, JsonDocument.Parse(await found.Content.ReadAsStringAsync()).RootElement[0].GetProperty("postId").GetString());
+
+        var posted = await Post(client, post, "/mobile/postcomment", new() { ["PostId"] = post.PostId, ["Name"] = "Mo", ["Content"] = "From phone" });
+        Assert.Equal("true", await posted.Content.ReadAsStringAsync());
+        Assert.Contains("From phone", await client.GetStringAsync("/mobile/getmobile/" + post.PostId + "/comments"));
+    }
+
+    [Fact]
+    public async Task PrivacyAndErrorOpen()
+    {
+        Assert.Contains("<h1>Privacy</h1>", await app.Browser().GetStringAsync("/home/privacy"));
+        Assert.Contains("Error", await app.Browser().GetStringAsync("/home/error"));
+    }
+
+    [Fact]
+    public async Task UploadStoresFilesWithAlbumMetaAndRemoveDeletesOne()
+    {
+        var post = await NewPost("Media " + Id(), "media");
+        var client = app.Browser();
+        var token = AppFixture.Token(await client.GetStringAsync(Link(post)));
+        var name = "song" + Id() + ".mp3";
+        var media = Path.Combine(app.Root, "wwwroot", "media");
+
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent(token), "__NorridexStreamRequestVerificationToken" },
+            { new ByteArrayContent(new byte[] { 1, 2, 3 }), "Files", name },
+            { new StringContent("Album1"), "Album" },
+            { new StringContent("Artist1"), "Artist" },
+            { new StringContent("2024-01-02"), "ReleasedDate" }
+        };
+        Assert.Equal("success", await (await client.PostAsync("/home/uploadfile", form)).Content.ReadAsStringAsync());
+        Assert.True(File.Exists(Path.Combine(media, name)));
+        Assert.Contains("Album1", File.ReadAllText(Path.Combine(media, name + ".meta.json")));
+
+        var none = new MultipartFormDataContent { { new StringContent(token), "__NorridexStreamRequestVerificationToken" } };
+        Assert.Equal("no file seleted", await (await client.PostAsync("/home/uploadfile", none)).Content.ReadAsStringAsync());
+
+        var removed = await Post(client, post, "/home/removefile", new() { ["FileName"] = "/media/" + name });
+        Assert.Equal("success", await removed.Content.ReadAsStringAsync());
+        Assert.False(File.Exists(Path.Combine(media, name)));
+    }
+}
