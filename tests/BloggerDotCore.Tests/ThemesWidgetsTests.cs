@@ -36,15 +36,6 @@ public class ThemesWidgetsTests(AppFixture app)
         }
     }
 
-    // CustomView rewrites one view file and renders it in the same request; the compiled view
-    // learns of the rewrite through the file watcher, asynchronously, so it may show one request late.
-    static async Task<string> Page(HttpClient client, string url, string text)
-    {
-        var html = "";
-        for (var i = 0; i < 3 && !html.Contains(text); i++) html = await client.GetStringAsync(url);
-        return html;
-    }
-
     [Fact]
     public async Task UploadedThemeIsListedNewestFirstAppliedAndShown()
     {
@@ -57,7 +48,7 @@ public class ThemesWidgetsTests(AppFixture app)
             var themes = await Call<List<Template>>(hub, "Themes", "GetThemes");
             Assert.Equal(name, themes[0].Name);
             Assert.True(await Call<bool>(hub, "Applied", "Apply", name));
-            Assert.Contains($"<h1>{name} page</h1>", await Page(app.Browser(), "/" + name, name));
+            Assert.Contains($"<h1>{name} page</h1>", await app.Browser().GetStringAsync("/" + name));
         }
         finally { File.Delete(HomeView(name)); }
     }
@@ -99,7 +90,7 @@ public class ThemesWidgetsTests(AppFixture app)
             await using var hub = await app.Hub(admin, "/themeshub");
             Assert.Equal("<h1>before</h1>", (await Call<Template>(hub, "Theme", "GetTemplate", name)).Content);
             Assert.True(await Call<bool>(hub, "Update", "UpdateTemplate", name, $"<h1>after {name}</h1>"));
-            Assert.Contains($"<h1>after {name}</h1>", await Page(app.Browser(), "/" + name, "after " + name));
+            Assert.Contains($"<h1>after {name}</h1>", await app.Browser().GetStringAsync("/" + name));
             Assert.False(await Call<bool>(hub, "Update", "UpdateTemplate", "nosuch" + name, "x"));
         }
         finally { File.Delete(HomeView(name)); }
@@ -121,9 +112,9 @@ public class ThemesWidgetsTests(AppFixture app)
                 Assert.Equal(HttpStatusCode.Redirect, refused.StatusCode);
                 Assert.Contains("/account/login", refused.Headers.Location.ToString(), StringComparison.OrdinalIgnoreCase);
             }
-            Assert.Contains($"<h1>{name}</h1>", await Page(admin, "/" + name, name));
+            Assert.Contains($"<h1>{name}</h1>", await admin.GetStringAsync("/" + name));
             // DordPageRole AdminAuthor (the shipped setting).
-            Assert.Contains($"<h1>{name}</h1>", await Page(author, "/dord/" + name, name));
+            Assert.Contains($"<h1>{name}</h1>", await author.GetStringAsync("/dord/" + name));
             Assert.Equal(HttpStatusCode.Redirect, (await user.GetAsync("/dord/" + name)).StatusCode);
             Assert.EndsWith("/home/error", (await admin.GetAsync("/nosuch" + name)).Headers.Location.ToString());
         }

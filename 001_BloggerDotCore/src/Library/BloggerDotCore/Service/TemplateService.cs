@@ -1,4 +1,5 @@
 using LordetixTechnologies.BloggerDotCore.Interface;
+using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
 using System.Collections.Generic;
 using System.IO;
@@ -12,9 +13,11 @@ namespace LordetixTechnologies.BloggerDotCore.Service
     {
         private readonly string ThemesPath;
         private readonly string TemplatePath;
+        private readonly IFileProvider FileProvider;
 
         public TemplateService(IHostEnvironment hostEnvironment)
         {
+            FileProvider = hostEnvironment.ContentRootFileProvider;
             ThemesPath = Path.Combine(hostEnvironment.ContentRootPath, "Themes");
             TemplatePath = Path.Combine(hostEnvironment.ContentRootPath, "Views", "Home");
         }
@@ -69,7 +72,9 @@ namespace LordetixTechnologies.BloggerDotCore.Service
         }
 
         /// <summary>
-        /// Puts a file of the site's template in place as the view of that name.
+        /// Puts a file of the site's template in place as the view of that name. The compiled
+        /// views learn of the change through the content root's file watcher, so it waits for the
+        /// watcher before the view is rendered.
         /// </summary>
         public async Task ApplyView(string fileName, string viewName)
         {
@@ -77,7 +82,12 @@ namespace LordetixTechnologies.BloggerDotCore.Service
             var view = Path.Combine(TemplatePath, viewName + ".cshtml");
             if (!File.Exists(view) || await File.ReadAllTextAsync(view) != content)
             {
-                await File.WriteAllTextAsync(view, content);
+                var changed = new TaskCompletionSource();
+                using (FileProvider.Watch("Views/Home/" + viewName + ".cshtml").RegisterChangeCallback(_ => changed.TrySetResult(), null))
+                {
+                    await File.WriteAllTextAsync(view, content);
+                    await Task.WhenAny(changed.Task, Task.Delay(2000));
+                }
             }
         }
 
