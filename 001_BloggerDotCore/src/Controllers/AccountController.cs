@@ -417,7 +417,7 @@ namespace BloggerDotCore.Controllers
                         var ipToken = await Account.GetIpAddressToken(login.UserName);
 
                         var confirmLink = HttpUtility.UrlPathEncode($"{SiteUrl}/account/confirmIpaddress/" +
-                            $"{HttpUtility.UrlEncode(login.UserName)}/{HttpUtility.UrlEncode(ipToken)}");
+                            $"{Uri.EscapeDataString(login.UserName)}/{HttpUtility.UrlEncode(ipToken)}");
 
                         builder.AppendLine("<div style='display: block; position: relative; border: 1px solid gainsboro; box-shadow: 5px 5px gainsboro; width: 70 %; min-height: 300px; margin-left: auto; margin-right: auto;'>");
                         builder.AppendLine("<h1 style=''ont-family:'Segoe UI', Tahoma, Geneva, Verdana, sans-serif; font-style: italic; margin-bottom: 30px; border-bottom: 1px solid gainsboro; text-align:center;'> Confirm Your Email </h5>");

@@ -39,6 +39,7 @@ namespace LordetixTechnologies.BloggerDotCore
                 message.Subject = email.Subject;
                 message.Body = email.Body;
                 message.IsBodyHtml = email.IsBodyHtml;
+                message.BodyTransferEncoding = System.Net.Mime.TransferEncoding.EightBit;
                 await client.SendMailAsync(message);
             }
         }
