@@ -98,7 +98,7 @@ public class AppFixture : WebApplicationFactory<Startup>
 
     public async Task<HubConnection> Hub(HttpClient signedIn, string path)
     {
-        var cookies = string.Join("; ", Handlers(signedIn));
+        var cookies = string.Join("; ", Cookies(signedIn));
         var connection = new HubConnectionBuilder().WithUrl(new Uri(new Uri("https://localhost"), path), o =>
         {
             o.HttpMessageHandlerFactory = _ => Server.CreateHandler();
@@ -112,7 +112,7 @@ public class AppFixture : WebApplicationFactory<Startup>
     /// <summary>
     /// The cookies a client holds for the site.
     /// </summary>
-    private IEnumerable<string> Handlers(HttpClient client)
+    private static IEnumerable<string> Cookies(HttpClient client)
     {
         var field = typeof(HttpMessageInvoker).GetField("_handler", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         var handler = (DelegatingHandler)field.GetValue(client);
