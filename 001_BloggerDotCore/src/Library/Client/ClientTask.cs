@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Mail;
 using System.Threading.Tasks;
 
 namespace Client
@@ -135,6 +136,10 @@ namespace Client
         /// </summary>
         public Task Subscribe(string email)
         {
+            if (!MailAddress.TryCreate(email, out _))
+            {
+                throw new FormatException("not a mail address");
+            }
             if (!Database.Subscribers.Any(x => x.Email == email))
             {
                 Database.Subscribers.Add(new Subscriber { Email = email });

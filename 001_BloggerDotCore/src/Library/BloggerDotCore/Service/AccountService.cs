@@ -70,7 +70,7 @@ namespace LordetixTechnologies.BloggerDotCore.Service
                 }
             }
             user.RegisteredDate = DateTime.Now;
-            var result = await UserManager.CreateAsync(user, user.Password);
+            var result = await UserManager.CreateAsync(user, user.Password ?? string.Empty);
             if (result.Succeeded)
             {
                 result = await UserManager.AddToRoleAsync(user, user.Role);

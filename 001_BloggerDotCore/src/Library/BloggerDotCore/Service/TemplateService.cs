@@ -25,8 +25,10 @@ namespace LordetixTechnologies.BloggerDotCore.Service
         public Task AddTemplate(Stream zipStream, string name)
         {
             var folder = Path.Combine(ThemesPath, Path.GetFileNameWithoutExtension(name));
-            Directory.CreateDirectory(folder);
-            ZipFile.ExtractToDirectory(zipStream, folder, true);
+            using (var archive = new ZipArchive(zipStream))
+            {
+                archive.ExtractToDirectory(folder, true);
+            }
             return Task.CompletedTask;
         }
 
