@@ -1,29 +1,29 @@
 // Stand-in for the public IP address service and the mail (SMTP) server used by BloggerDotCore,
 // for local runs and tests. It is NOT the real services: the HTTP endpoint echoes the caller's
 // address as plain text, and every mail received is written as a raw .eml file into a folder.
-// Settings (argument, else environment variable, else default):
-//   --http-url  STUB_HTTP_URL   http://127.0.0.1:5081
-//   --smtp-port STUB_SMTP_PORT  2525 (on 127.0.0.1, no TLS, no AUTH)
-//   --mail-dir  STUB_MAIL_DIR   ./mails
+// Settings (argument, else default):
+//   --http-url  http://127.0.0.1:5081
+//   --smtp-port 2525 (on 127.0.0.1, no TLS, no AUTH)
+//   --mail-dir  ./mails
 using System.Buffers;
 using System.Net;
 using SmtpServer;
 using SmtpServer.Protocol;
 using SmtpServer.Storage;
 
-string Setting(string name, string variable, string fallback)
+string Setting(string name, string fallback)
 {
     int i = Array.IndexOf(args, name);
     if (i >= 0 && i + 1 < args.Length)
     {
         return args[i + 1];
     }
-    return Environment.GetEnvironmentVariable(variable) ?? fallback;
+    return fallback;
 }
 
-string httpUrl = Setting("--http-url", "STUB_HTTP_URL", "http://127.0.0.1:5081");
-int smtpPort = int.Parse(Setting("--smtp-port", "STUB_SMTP_PORT", "2525"));
-string mailDir = Path.GetFullPath(Setting("--mail-dir", "STUB_MAIL_DIR", "mails"));
+string httpUrl = Setting("--http-url", "http://127.0.0.1:5081");
+int smtpPort = int.Parse(Setting("--smtp-port", "2525"));
+string mailDir = Path.GetFullPath(Setting("--mail-dir", "mails"));
 Directory.CreateDirectory(mailDir);
 
 var builder = WebApplication.CreateBuilder();

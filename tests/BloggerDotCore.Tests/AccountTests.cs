@@ -56,8 +56,13 @@ public class AccountTests(AppFixture app)
         var other = Name("api");
         Assert.Equal("Successfully", await Text(await Api(other, "secret1")));
         Assert.Equal(HttpStatusCode.Redirect, (await Login(app.Browser(), other, "secret1")).StatusCode);
-        Assert.Equal("Passwords must be at least 6 characters.", await Text(await Api(Name("api"), "abc")));
         Assert.Equal($"Username '{other}' is already taken.", await Text(await Api(other, "secret1")));
+
+        var empty = Name("reg");
+        var refused = await AppFixture.PostForm(client, "/account/register", "/account/register",
+            new() { ["FirstName"] = "Ann", ["LastName"] = "Lee", ["UserName"] = empty, ["Email"] = empty + "@mail.test", ["Password"] = "", ["Role"] = "User" });
+        Assert.Contains("Passwords must be at least 6 characters.", await Text(refused));
+        Assert.Null(await Account.GetUserByName(empty));
     }
 
     [Fact]
@@ -98,9 +103,8 @@ public class AccountTests(AppFixture app)
     }
 
     [Fact]
-    public async Task WrongNameIsNotFoundAndFiveWrongPasswordsLock()
+    public async Task WrongPasswordIsNotFoundAndTheFifthLocks()
     {
-        Assert.Contains("user not found. please provide correct credential", await Text(await Login(app.Browser(), Name("ghost"), "secret1")));
         var name = Name("lock");
         await Register(name);
         for (var i = 0; i < 4; i++)

@@ -110,6 +110,19 @@ public class AppFixture : WebApplicationFactory<Startup>
     }
 
     /// <summary>
+    /// Calls a hub method; returns the arguments of the reply the hub sends back.
+    /// </summary>
+    public static async Task<object[]> Call(HubConnection hub, string reply, Type[] types, string method, params object[] args)
+    {
+        var answer = new TaskCompletionSource<object[]>();
+        using (hub.On(reply, types, a => { answer.TrySetResult(a); return Task.CompletedTask; }))
+        {
+            await hub.InvokeCoreAsync(method, args);
+            return await answer.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        }
+    }
+
+    /// <summary>
     /// The cookies a client holds for the site.
     /// </summary>
     private static IEnumerable<string> Cookies(HttpClient client)

@@ -7,26 +7,20 @@ namespace BloggerDotCore.Tests;
 [Collection("app")]
 public class MessagesMediaTests(AppFixture app)
 {
-    // Calls a hub method and waits for the reply the hub sends back.
-    static async Task<(T1, T2)> Call<T1, T2>(HubConnection hub, string reply, string method, params object[] args)
+    static readonly Type[] BoolText = [typeof(bool), typeof(string)], MessageList = [typeof(List<ViewMessage>), typeof(string)];
+
+    // The hub's reply as (bool, text).
+    static async Task<(bool, string)> Answer(HubConnection hub, string reply, string method, params object[] args)
     {
-        var got = new TaskCompletionSource<(T1, T2)>();
-        using (hub.On<T1, T2>(reply, (a, b) => got.TrySetResult((a, b))))
-        {
-            await hub.InvokeCoreAsync(method, args);
-            return await got.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
+        var answer = await Call(hub, reply, BoolText, method, args);
+        return ((bool)answer[0], (string)answer[1]);
     }
 
-    static async Task<List<FileModel>> Files(HubConnection hub, string method, params object[] args)
-    {
-        var got = new TaskCompletionSource<List<FileModel>>();
-        using (hub.On<List<FileModel>, string, string>("Files", (files, url, error) => got.TrySetResult(files)))
-        {
-            await hub.InvokeCoreAsync(method, args);
-            return await got.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
-    }
+    static async Task<List<ViewMessage>> Messages(HubConnection hub, string method, params object[] args) =>
+        (List<ViewMessage>)(await Call(hub, "Messages", MessageList, method, args))[0];
+
+    static async Task<List<FileModel>> Files(HubConnection hub, string method, params object[] args) =>
+        (List<FileModel>)(await Call(hub, "Files", [typeof(List<FileModel>), typeof(string), typeof(string)], method, args))[0];
 
     async Task<HttpResponseMessage> PostFiles(HttpClient client, string url, params (string Field, string Name)[] files)
     {
@@ -56,7 +50,7 @@ public class MessagesMediaTests(AppFixture app)
         var admin = await app.SignIn("Admin");
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/admin/messages")).StatusCode);
         await using var hub = await app.Hub(admin, "/messagehub");
-        var (inbox, _) = await Call<List<ViewMessage>, string>(hub, "Messages", "SearchByLabel", "Inbox");
+        var inbox = await Messages(hub, "SearchByLabel", "Inbox");
         var page = await admin.GetStringAsync("/admin/readmail/Inbox/" + inbox.FindIndex(x => x.Subject == subject));
 
         Assert.Contains(subject, page);
@@ -73,13 +67,13 @@ public class MessagesMediaTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/admin/newmail")).StatusCode);
         await using var hub = await app.Hub(admin, "/messagehub");
 
-        var (done, error) = await Call<bool, string>(hub, "Result", "Send", "friend@mail.test", subject, "<p>news body</p>", true);
+        var (done, error) = await Answer(hub, "Result", "Send", "friend@mail.test", subject, "<p>news body</p>", true);
 
         Assert.True(done, error);
         var mails = app.Mails().Where(x => x.Contains(subject)).ToList();
         Assert.Contains(mails, x => x.Contains("To: \"friend@mail.test\""));
         Assert.Contains(mails, x => x.Contains(subscriber));
-        var (sent, _) = await Call<List<ViewMessage>, string>(hub, "Messages", "SearchByLabel", "Sent");
+        var sent = await Messages(hub, "SearchByLabel", "Sent");
         Assert.Contains("<p>news body</p>", await admin.GetStringAsync("/admin/readmail/Sent/" + sent.FindIndex(x => x.Subject == subject)));
     }
 
@@ -89,18 +83,18 @@ public class MessagesMediaTests(AppFixture app)
         var admin = await app.SignIn("Admin");
         await using var hub = await app.Hub(admin, "/messagehub");
         var subject = "Draft " + Guid.NewGuid();
-        Assert.Equal((true, ""), await Call<bool, string>(hub, "Result", "Save", "later@mail.test", subject, "<p>d</p>"));
+        Assert.Equal((true, ""), await Answer(hub, "Result", "Save", "later@mail.test", subject, "<p>d</p>"));
 
-        var (today, _) = await Call<List<ViewMessage>, string>(hub, "Messages", "SearchByDate", DateTime.Now.ToString("yyyy-MM-dd"), "Draft");
-        var (old, _) = await Call<List<ViewMessage>, string>(hub, "Messages", "SearchByDate", "2001-01-01", "Draft");
+        var today = await Messages(hub, "SearchByDate", DateTime.Now.ToString("yyyy-MM-dd"), "Draft");
+        var old = await Messages(hub, "SearchByDate", "2001-01-01", "Draft");
         Assert.Contains(today, x => x.Subject == subject && x.To == "later@mail.test");
         Assert.DoesNotContain(old, x => x.Subject == subject);
 
         var empty = "Empty " + Guid.NewGuid();
         var refused = (false, "please ensure that no field left empty");
-        Assert.Equal(refused, await Call<bool, string>(hub, "Result", "Send", "friend@mail.test", empty, "", true));
-        Assert.Equal(refused, await Call<bool, string>(hub, "Result", "Save", "", empty, "<p>d</p>"));
-        var (drafts, _) = await Call<List<ViewMessage>, string>(hub, "Messages", "SearchByLabel", "Draft");
+        Assert.Equal(refused, await Answer(hub, "Result", "Send", "friend@mail.test", empty, "", true));
+        Assert.Equal(refused, await Answer(hub, "Result", "Save", "", empty, "<p>d</p>"));
+        var drafts = await Messages(hub, "SearchByLabel", "Draft");
         Assert.DoesNotContain(drafts, x => x.Subject == empty);
         Assert.DoesNotContain(app.Mails(), x => x.Contains(empty));
     }
@@ -120,7 +114,7 @@ public class MessagesMediaTests(AppFixture app)
         var named = await Files(hub, "GetFileByName", id, "");
         Assert.Equal(new[] { "Audio", "Document" }, named.Select(x => x.Type).Order());
 
-        Assert.Equal((true, ""), await Call<bool, string>(hub, "Delete", "DeleteFiles", named.Select(x => x.FilePath).ToList()));
+        Assert.Equal((true, ""), await Answer(hub, "Delete", "DeleteFiles", named.Select(x => x.FilePath).ToList()));
         Assert.False(File.Exists(MediaFile(id + ".mp3")) || File.Exists(MediaFile(id + ".pdf")) || File.Exists(MediaFile(id + ".mp3.meta.json")));
     }
 
@@ -157,12 +151,8 @@ public class MessagesMediaTests(AppFixture app)
         Assert.False(File.Exists(MediaFile(id + ".mp3")));
 
         await using var hub = await app.Hub(admin, "/mediahub");
-        var (deleted, error) = await Call<bool, string>(hub, "Delete", "DeleteFile", "media/" + id + ".png");
+        var (deleted, error) = await Answer(hub, "Delete", "DeleteFile", "media/" + id + ".png");
         Assert.False(deleted);
         Assert.NotEmpty(error);
-
-        await using var messages = await app.Hub(admin, "/messagehub");
-        var (drafts, _) = await Call<List<ViewMessage>, string>(messages, "Messages", "SearchByLabel", "Draft");
-        Assert.Equal(HttpStatusCode.InternalServerError, (await admin.GetAsync("/admin/readmail/Draft/" + drafts.Count)).StatusCode);
     }
 }

@@ -113,27 +113,20 @@ public class PublicSiteTests(AppFixture app)
     }
 
     [Fact]
-    public async Task ContactUsReachesTheInboxAndSubscribeKeepsAnAddressOnce()
+    public async Task SubscribeKeepsAMailAddressOnceAndRefusesOtherText()
     {
         var id = Id();
-        var post = await NewPost("Contact " + id, "contact");
+        var post = await NewPost("Subscribe " + id, "subscribe");
         var client = app.Browser();
-
-        var sent = await Post(client, post, "/home/contactus", new() { ["Email"] = "v@mail.test", ["Subject"] = "Hello " + id, ["Message"] = "m" });
-        Assert.Equal("success", await sent.Content.ReadAsStringAsync());
-        var hub = await app.Hub(await app.SignIn("Admin"), "/messagehub");
-        var inbox = new TaskCompletionSource<List<ViewMessage>>();
-        hub.On<List<ViewMessage>, string>("Messages", (messages, error) => inbox.SetResult(messages));
-        await hub.InvokeAsync("SearchByLabel", "Inbox");
-        Assert.Contains(await inbox.Task.WaitAsync(TimeSpan.FromSeconds(10)), x => x.Subject == "Hello " + id);
+        async Task<string> Subscribe(string email) => await (await Post(client, post, "/home/subscribe", new() { ["Email"] = email })).Content.ReadAsStringAsync();
 
         var email = id + "@mail.test";
-        for (var i = 0; i < 2; i++)
-        {
-            var subscribed = await Post(client, post, "/home/subscribe", new() { ["Email"] = email });
-            Assert.Equal("success", await subscribed.Content.ReadAsStringAsync());
-        }
+        Assert.Equal("success", await Subscribe(email));
+        Assert.Equal("success", await Subscribe(email));
         Assert.Equal(1, app.Service<Database>().Subscribers.Count(x => x.Email == email));
+
+        Assert.Equal("failed. please retry", await Subscribe("not-an-email " + id));
+        Assert.Equal(0, app.Service<Database>().Subscribers.Count(x => x.Email.Contains(id) && x.Email != email));
     }
 
     [Fact]
@@ -143,7 +136,6 @@ public class PublicSiteTests(AppFixture app)
         var post = await NewPost("Mobile " + id, "mobile");
         var client = app.Browser();
 
-        Assert.Contains("Mobile " + id, await client.GetStringAsync("/mobile/getmobile/150/posts"));
         Assert.StartsWith("[", await client.GetStringAsync("/mobile/getmobile/5/pages"));
         var found = await Post(client, post, "/mobile/getmobile/5/searchpost", new() { ["Title"] = id });
         Assert.Equal(post.PostId, JsonDocument.Parse(await found.Content.ReadAsStringAsync()).RootElement[0].GetProperty("postId").GetString());

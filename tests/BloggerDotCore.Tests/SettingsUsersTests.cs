@@ -10,17 +10,6 @@ namespace BloggerDotCore.Tests;
 [Collection("app")]
 public class SettingsUsersTests(AppFixture app)
 {
-    // Invokes method and returns the arguments of the reply the hub sends back.
-    static async Task<object[]> Call(HubConnection hub, string reply, Type[] types, string method, params object[] args)
-    {
-        var answer = new TaskCompletionSource<object[]>();
-        using (hub.On(reply, types, a => { answer.TrySetResult(a); return Task.CompletedTask; }))
-        {
-            await hub.InvokeCoreAsync(method, args);
-            return await answer.Task.WaitAsync(TimeSpan.FromSeconds(20));
-        }
-    }
-
     static readonly Type[] Bool = [typeof(bool)], BoolText = [typeof(bool), typeof(string)];
 
     // The confirmation mails sent to email, once count of them arrived.

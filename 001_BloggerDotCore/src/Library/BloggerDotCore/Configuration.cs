@@ -28,9 +28,7 @@ namespace LordetixTechnologies.BloggerDotCore
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true,
-            NumberHandling = JsonNumberHandling.AllowReadingFromString,
-            ReadCommentHandling = JsonCommentHandling.Skip,
-            AllowTrailingCommas = true
+            NumberHandling = JsonNumberHandling.AllowReadingFromString
         };
         private readonly string JsonFilePath;
         private readonly bool EnableCache;
@@ -111,7 +109,7 @@ namespace LordetixTechnologies.BloggerDotCore
 
         private static JsonObject Parse(string jsonFilePath)
         {
-            return JsonNode.Parse(File.ReadAllText(jsonFilePath), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }).AsObject();
+            return JsonNode.Parse(File.ReadAllText(jsonFilePath)).AsObject();
         }
 
         private static object ToValue(JsonNode node)
