@@ -11,8 +11,6 @@ public class AccountTests(AppFixture app)
 {
     private IAccountService Account => app.Service<IAccountService>();
 
-    private static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
-
     private async Task<UserIdentity> Register(string userName, string ip = "127.0.0.1", bool confirmed = true, string role = "User")
     {
         await Account.Register(userName, "First", "Last", "secret1", userName.Replace(" ", "") + "@mail.test", role, ip, out var errors, confirmed);
@@ -38,7 +36,7 @@ public class AccountTests(AppFixture app)
         var client = app.Browser();
         var page = await client.GetStringAsync("/account/register?ReturnUrl=/account/index");
         Assert.Contains("name=\"ReturnUrl\" value=\"account/index\"", page);
-        var name = Name("reg");
+        var name = "reg" + Unique();
         var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1, 2, 3 }), "UserImage", "me.png" } };
         foreach (var (key, value) in new Dictionary<string, string> { ["__NorridexStreamRequestVerificationToken"] = AppFixture.Token(page), ["FirstName"] = "Ann",
             ["LastName"] = "Lee", ["UserName"] = name, ["Email"] = name + "@mail.test", ["Password"] = "secret1", ["Role"] = "Author", ["ReturnUrl"] = "account/index" })
@@ -53,12 +51,12 @@ public class AccountTests(AppFixture app)
 
         Task<HttpResponseMessage> Api(string userName, string password) => AppFixture.PostForm(app.Browser(), "/account/register", "/account/registeruser",
             new() { ["UserName"] = userName, ["Password"] = password, ["Email"] = userName + "@mail.test", ["FirstName"] = "A", ["LastName"] = "B" });
-        var other = Name("api");
+        var other = "api" + Unique();
         Assert.Equal("Successfully", await Text(await Api(other, "secret1")));
         Assert.Equal(HttpStatusCode.Redirect, (await Login(app.Browser(), other, "secret1")).StatusCode);
         Assert.Equal($"Username '{other}' is already taken.", await Text(await Api(other, "secret1")));
 
-        var empty = Name("reg");
+        var empty = "reg" + Unique();
         var refused = await AppFixture.PostForm(client, "/account/register", "/account/register",
             new() { ["FirstName"] = "Ann", ["LastName"] = "Lee", ["UserName"] = empty, ["Email"] = empty + "@mail.test", ["Password"] = "", ["Role"] = "User" });
         Assert.Contains("Passwords must be at least 6 characters.", await Text(refused));
@@ -68,7 +66,7 @@ public class AccountTests(AppFixture app)
     [Fact]
     public async Task MailedLinkConfirmsTheAddressAndResendMailsANewOne()
     {
-        var name = Name("conf");
+        var name = "conf" + Unique();
         var reply = await Text(await AppFixture.PostForm(app.Browser(), "/account/register", "/account/registeruser",
             new() { ["UserName"] = name, ["Password"] = "secret1", ["Email"] = name + "@mail.test", ["FirstName"] = "C", ["LastName"] = "D", ["Verify"] = "true" }));
         Assert.Contains($"href='/account/resendemailcode/{name}@mail.test'", reply);
@@ -88,7 +86,7 @@ public class AccountTests(AppFixture app)
     [Fact]
     public async Task LoginFollowsReturnUrlAndLogoutSignsOut()
     {
-        var name = Name("log");
+        var name = "log" + Unique();
         await Register(name);
         var client = app.Browser();
         var challenge = await client.GetAsync("/account/index");
@@ -105,7 +103,7 @@ public class AccountTests(AppFixture app)
     [Fact]
     public async Task WrongPasswordIsNotFoundAndTheFifthLocks()
     {
-        var name = Name("lock");
+        var name = "lock" + Unique();
         await Register(name);
         for (var i = 0; i < 4; i++)
         {
@@ -118,7 +116,7 @@ public class AccountTests(AppFixture app)
     [Fact]
     public async Task NewAddressIsMailedToTheSiteAndTheLinkStoresIt()
     {
-        var name = Name("ip ");
+        var name = "ip " + Unique();
         await Register(name, "10.0.0.1");
         if (await Account.GetUserByName("SiteKeeper") == null)
         {
@@ -151,7 +149,7 @@ public class AccountTests(AppFixture app)
     [Fact]
     public async Task ResetLinkOpensTheFormThatChangesThePassword()
     {
-        var user = await Register(Name("pw"));
+        var user = await Register("pw" + Unique());
         async Task<string> Reset(string email) => await Text(await AppFixture.PostForm(app.Browser(), "/account/resetpassword", "/account/resetpassword", new() { ["Email"] = email }));
         Assert.Contains("not found in our system!", await Reset("nobody@mail.test"));
         Assert.Contains("Reset code has been sent", await Reset(user.Email));
@@ -174,7 +172,7 @@ public class AccountTests(AppFixture app)
     [Fact]
     public async Task ProfilesAreShownEditedAndManagedByAdmin()
     {
-        var target = await Register(Name("prof"));
+        var target = await Register("prof" + Unique());
         var admin = await app.SignIn("Admin");
         Assert.Contains($"<dd>{target.UserName}</dd>", await admin.GetStringAsync("/account/edit/" + target.Id));
         var edited = await AppFixture.PostForm(admin, "/account/edit/" + target.Id, "/account/edit", new() { ["Id"] = target.Id, ["Email"] = "new" + target.Email });

@@ -14,7 +14,6 @@ public class AdminPostsTests(AppFixture app)
     static readonly Type[] PageResult = PageList.Prepend(typeof(bool)).ToArray();
     const string PagesApi = "/mobile/getmobile/100/pages";
 
-    static string Unique() => Guid.NewGuid().ToString("N")[..8];
     static string Today => DateTime.Now.ToString("yyyy-MM-dd");
     static List<ViewPost> PostsOf(object list) => (List<ViewPost>)list;
     object Address => app.Service<BlogConfiguration>()["BlogAddress"];

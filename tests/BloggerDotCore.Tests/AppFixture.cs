@@ -63,6 +63,11 @@ public class AppFixture : WebApplicationFactory<Startup>
         File.WriteAllText(path, root.ToJsonString());
     }
 
+    /// <summary>
+    /// Eight hex digits no other call returns: keeps each test's names apart.
+    /// </summary>
+    public static string Unique() => Guid.NewGuid().ToString("N")[..8];
+
     public T Service<T>() => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
 
     /// <summary>
@@ -87,7 +92,7 @@ public class AppFixture : WebApplicationFactory<Startup>
     /// </summary>
     public async Task<HttpClient> SignIn(string role, string userName = null)
     {
-        userName ??= role.ToLower() + Guid.NewGuid().ToString("N")[..6];
+        userName ??= role.ToLower() + Unique();
         await Service<IAccountService>().Register(userName, "First", "Last", "secret1", userName + "@mail.test", role, "127.0.0.1", out var errors, true);
         Assert.Null(errors);
         var client = Browser();

@@ -10,8 +10,6 @@ namespace BloggerDotCore.Tests;
 [Collection("app")]
 public class PublicSiteTests(AppFixture app)
 {
-    private static string Id() => Guid.NewGuid().ToString("N")[..8];
-
     private async Task<Label> NewPost(string title, string label)
     {
         await app.Service<IAdmin>().PublishPost(label, title, "<p>Body <b>" + title + "</b></p>", "author");
@@ -25,7 +23,7 @@ public class PublicSiteTests(AppFixture app)
     [Fact]
     public async Task HomeListsPublishedPostsByLinkAndThePostShowsItsHtml()
     {
-        var id = Id();
+        var id = Unique();
         await app.Service<IAdmin>().SavePost("news" + id, "Draft " + id, "<p>d</p>", "author");
         var post = await NewPost("Spaced a/b? & c " + id, "news " + id);
 
@@ -40,7 +38,7 @@ public class PublicSiteTests(AppFixture app)
     [Fact]
     public async Task SearchFindsTitlesSiteWideOrInOneLabelAndAnEmptySearchGoesToError()
     {
-        var id = Id();
+        var id = Unique();
         var a = await NewPost("Find " + id + " one", "la" + id);
         await NewPost("Find " + id + " two", "lb" + id);
         await app.Service<IAdmin>().SavePost("la" + id, "Find " + id + " draft", "<p>d</p>", "author");
@@ -62,7 +60,7 @@ public class PublicSiteTests(AppFixture app)
     [Fact]
     public async Task LabelShowsThirtyPostsAPageWithPageLinks()
     {
-        var label = "bulk" + Id();
+        var label = "bulk" + Unique();
         for (var i = 1; i <= 31; i++)
         {
             await app.Service<IAdmin>().PublishPost(label, label + " item " + i + ".", "<p>b</p>", "author");
@@ -82,7 +80,7 @@ public class PublicSiteTests(AppFixture app)
     [Fact]
     public async Task CommentIsStoredAndShownOnThePostAndOneOnAMissingPostGoesToError()
     {
-        var post = await NewPost("Talk " + Id(), "talk");
+        var post = await NewPost("Talk " + Unique(), "talk");
         var client = app.Browser();
 
         var response = await Post(client, post, "/home/postcomment", new() { ["PostId"] = post.PostId, ["Name"] = "Ann", ["Content"] = "Nice one" });
@@ -98,7 +96,7 @@ public class PublicSiteTests(AppFixture app)
     [Fact]
     public async Task PublishedPageOpensAndADraftPageDoesNot()
     {
-        var id = Id();
+        var id = Unique();
         var admin = app.Service<IAdmin>();
         await admin.PublishPage("About " + id, "<h2>Hi " + id + "</h2>");
         await admin.SavePage("Hidden " + id, "<p>h</p>");
@@ -115,7 +113,7 @@ public class PublicSiteTests(AppFixture app)
     [Fact]
     public async Task SubscribeKeepsAMailAddressOnceAndRefusesOtherText()
     {
-        var id = Id();
+        var id = Unique();
         var post = await NewPost("Subscribe " + id, "subscribe");
         var client = app.Browser();
         async Task<string> Subscribe(string email) => await (await Post(client, post, "/home/subscribe", new() { ["Email"] = email })).Content.ReadAsStringAsync();
@@ -132,7 +130,7 @@ public class PublicSiteTests(AppFixture app)
     [Fact]
     public async Task MobileRoutesAnswerJson()
     {
-        var id = Id();
+        var id = Unique();
         var post = await NewPost("Mobile " + id, "mobile");
         var client = app.Browser();
 
@@ -155,10 +153,10 @@ public class PublicSiteTests(AppFixture app)
     [Fact]
     public async Task UploadStoresFilesWithAlbumMetaAndRemoveDeletesOne()
     {
-        var post = await NewPost("Media " + Id(), "media");
+        var post = await NewPost("Media " + Unique(), "media");
         var client = app.Browser();
         var token = AppFixture.Token(await client.GetStringAsync(Link(post)));
-        var name = "song" + Id() + ".mp3";
+        var name = "song" + Unique() + ".mp3";
         var media = Path.Combine(app.Root, "wwwroot", "media");
 
         var form = new MultipartFormDataContent

@@ -29,7 +29,7 @@ public class SettingsUsersTests(AppFixture app)
         var old = File()["Title"].GetValue<string>();
         Assert.Contains($"value=\"{old}\"", await admin.GetStringAsync("/admin/settings"));
         var hub = await app.Hub(admin, "/settinghub");
-        var title = "Blog " + Guid.NewGuid().ToString("N")[..8];
+        var title = "Blog " + Unique();
         try
         {
             Assert.Equal(true, (await Call(hub, "TitleAdded", Bool, "AddTitle", title))[0]);
@@ -96,7 +96,7 @@ public class SettingsUsersTests(AppFixture app)
     public async Task AuthorsAreRegisteredListedMailedAndRemoved()
     {
         var hub = await app.Hub(await app.SignIn("Admin"), "/settinghub");
-        var name = "writer" + Guid.NewGuid().ToString("N")[..8];
+        var name = "writer" + Unique();
         var email = name + "@mail.test";
         Assert.Equal([false, "please ensure no field  left nulll or empty"], await Call(hub, "Result", BoolText, "Register", email, "Wanda", "", name, "secret1", "Author"));
 
@@ -120,7 +120,7 @@ public class SettingsUsersTests(AppFixture app)
     {
         var admin = await app.SignIn("Admin");
         Assert.Contains("/accountHub", await admin.GetStringAsync("/admin/users"));
-        var tag = Guid.NewGuid().ToString("N")[..8];
+        var tag = Unique();
         var accounts = app.Service<IAccountService>();
         foreach (var n in new[] { "a", "b", "c" })
         {
@@ -144,7 +144,7 @@ public class SettingsUsersTests(AppFixture app)
     public async Task DatabaseHubRunsStatementsWithTheirValuesAsParameters()
     {
         var hub = await app.Hub(await app.SignIn("Admin"), "/database");
-        var table = "T" + Guid.NewGuid().ToString("N")[..8];
+        var table = "T" + Unique();
         var text = "it's {0}'; DROP TABLE " + table + ";--";
         Assert.True((await hub.InvokeAsync<Result>("ExecuteQuery", $"CREATE TABLE {table} (Text TEXT, Stars INTEGER)", Array.Empty<object>())).Done);
         try

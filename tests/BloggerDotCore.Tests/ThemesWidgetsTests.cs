@@ -8,8 +8,6 @@ namespace BloggerDotCore.Tests;
 [Collection("app")]
 public class ThemesWidgetsTests(AppFixture app)
 {
-    static string NewName() => "thm" + Guid.NewGuid().ToString("N")[..8];
-
     string HomeView(string name) => Path.Combine(app.Root, "Views", "Home", name + ".cshtml");
 
     static async Task<string> Upload(HttpClient admin, string fileName, params (string Name, string Text)[] files)
@@ -34,7 +32,7 @@ public class ThemesWidgetsTests(AppFixture app)
     public async Task UploadedThemeIsListedNewestFirstAppliedAndShown()
     {
         var admin = await app.SignIn("Admin");
-        var name = NewName();
+        var name = "thm" + Unique();
         try
         {
             Assert.Equal("success", await Upload(admin, name + ".zip", (name + ".cshtml", $"<h1>{name} page</h1>")));
@@ -60,7 +58,7 @@ public class ThemesWidgetsTests(AppFixture app)
     public async Task ThemeFileIsShownAndSaved()
     {
         var admin = await app.SignIn("Admin");
-        var name = NewName();
+        var name = "thm" + Unique();
         await Upload(admin, name + ".zip", ("Error.cshtml", "theme error " + name), ("Index.cshtml", "index"));
         Assert.Contains("theme error " + name, await admin.GetStringAsync("/admin/viewtheme/" + name));
         await using var hub = await app.Hub(admin, "/themeshub");
@@ -75,7 +73,7 @@ public class ThemesWidgetsTests(AppFixture app)
     public async Task TemplateFileIsSavedAndThePublicSiteShowsIt()
     {
         var admin = await app.SignIn("Admin");
-        var name = NewName();
+        var name = "thm" + Unique();
         File.WriteAllText(HomeView(name), "<h1>before</h1>");
         try
         {
@@ -92,7 +90,7 @@ public class ThemesWidgetsTests(AppFixture app)
     [Fact]
     public async Task CustomAndDordPagesFollowTheirRoleSettings()
     {
-        var name = NewName();
+        var name = "thm" + Unique();
         File.WriteAllText(HomeView(name), $"<h1>{name}</h1>");
         var (admin, author, user) = (await app.SignIn("Admin"), await app.SignIn("Author"), await app.SignIn("User"));
         app.SetSetting("CustomPageRole", "Admin");
