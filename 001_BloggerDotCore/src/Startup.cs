@@ -48,7 +48,7 @@ namespace BloggerDotCore
             services.AddSignalR(option =>  // add signalr
             {
                 option.EnableDetailedErrors = true;
-                option.MaximumReceiveMessageSize = long.MaxValue;
+                option.MaximumReceiveMessageSize = 30000000; // the bound Kestrel sets on a request body
                 option.MaximumParallelInvocationsPerClient = 1023;
             });
             

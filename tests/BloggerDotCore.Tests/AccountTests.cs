@@ -33,7 +33,7 @@ public class AccountTests(AppFixture app)
     [Fact]
     public async Task RegisterFormRedirectsAndRegisterUserAnswersWithText()
     {
-        var client = app.Browser();
+        var client = await app.SignIn("Admin");
         var page = await client.GetStringAsync("/account/register?ReturnUrl=/account/index");
         Assert.Contains("name=\"ReturnUrl\" value=\"account/index\"", page);
         var name = "reg" + Unique();
@@ -49,12 +49,23 @@ public class AccountTests(AppFixture app)
         Assert.Equal(new byte[] { 1, 2, 3 }, user.UserImage);
         Assert.Equal("Author", user.Role);
 
-        Task<HttpResponseMessage> Api(string userName, string password) => AppFixture.PostForm(app.Browser(), "/account/register", "/account/registeruser",
+        Task<HttpResponseMessage> Api(HttpClient caller, string userName, string password) => AppFixture.PostForm(caller, "/account/register", "/account/registeruser",
             new() { ["UserName"] = userName, ["Password"] = password, ["Email"] = userName + "@mail.test", ["FirstName"] = "A", ["LastName"] = "B" });
         var other = "api" + Unique();
-        Assert.Equal("Successfully", await Text(await Api(other, "secret1")));
+        Assert.Equal("Successfully", await Text(await Api(client, other, "secret1")));
         Assert.Equal(HttpStatusCode.Redirect, (await Login(app.Browser(), other, "secret1")).StatusCode);
-        Assert.Equal($"Username '{other}' is already taken.", await Text(await Api(other, "secret1")));
+        Assert.Equal($"Username '{other}' is already taken.", await Text(await Api(client, other, "secret1")));
+
+        // Only an Admin registers without the confirmation mail; a visitor is always sent one.
+        var visitor = "api" + Unique();
+        Assert.Contains("Confirmation Code has been sent", await Text(await Api(app.Browser(), visitor, "secret1")));
+        Assert.False((await Account.GetUserByName(visitor)).EmailConfirmed);
+
+        // A return address that leaves the site is not followed.
+        var away = "reg" + Unique();
+        var redirected = await AppFixture.PostForm(client, "/account/register", "/account/register",
+            new() { ["FirstName"] = "Ann", ["LastName"] = "Lee", ["UserName"] = away, ["Email"] = away + "@mail.test", ["Password"] = "secret1", ["ReturnUrl"] = "/example.org" });
+        Assert.Equal("/", redirected.Headers.Location.OriginalString);
 
         var empty = "reg" + Unique();
         var refused = await AppFixture.PostForm(client, "/account/register", "/account/register",
@@ -93,6 +104,7 @@ public class AccountTests(AppFixture app)
         Assert.EndsWith("ReturnUrl=%2Faccount%2Findex", challenge.Headers.Location.OriginalString);
         var page = await client.GetStringAsync(challenge.Headers.Location.PathAndQuery);
         Assert.Contains("action=\"/account/login?ReturnUrl=%2Faccount%2Findex\"", page);
+        Assert.Equal("/", (await Login(app.Browser(), name, "secret1", "?ReturnUrl=https%3A%2F%2Fexample.org%2F")).Headers.Location.OriginalString);
         Assert.Equal("/account/index", (await Login(client, name, "secret1", "?ReturnUrl=%2Faccount%2Findex")).Headers.Location.OriginalString);
         Assert.Contains($"value=\"{name}@mail.test\"", await client.GetStringAsync("/account/index"));
 
@@ -101,8 +113,9 @@ public class AccountTests(AppFixture app)
     }
 
     [Fact]
-    public async Task WrongPasswordIsNotFoundAndTheFifthLocks()
+    public async Task EmptyNameIsAskedForAndWrongPasswordIsNotFoundAndTheFifthLocks()
     {
+        Assert.Contains("username and password is required", await Text(await Login(app.Browser(), "", "secret1")));
         var name = "lock" + Unique();
         await Register(name);
         for (var i = 0; i < 4; i++)
@@ -178,6 +191,10 @@ public class AccountTests(AppFixture app)
         var edited = await AppFixture.PostForm(admin, "/account/edit/" + target.Id, "/account/edit", new() { ["Id"] = target.Id, ["Email"] = "new" + target.Email });
         Assert.Equal("/admin", edited.Headers.Location.OriginalString);
         Assert.Equal(target.Id, (await Account.GetUserByEmail("new" + target.Email)).Id);
+        var user = await app.SignIn("User");
+        var refused = await AppFixture.PostForm(user, "/account/index", "/account/edit", new() { ["Id"] = target.Id, ["Email"] = "taken" + target.Email });
+        Assert.Contains("account is not found", await Text(refused));
+        Assert.Null(await Account.GetUserByEmail("taken" + target.Email));
 
         var profile = await AppFixture.PostForm(admin, "/account/index", "/account/editprofile", new() { ["FirstName"] = "Zed", ["PhoneNumber"] = "555", ["ReturnUrl"] = "/account/index" });
         Assert.Equal("/account/index", profile.Headers.Location.OriginalString);
@@ -193,7 +210,6 @@ public class AccountTests(AppFixture app)
         Assert.Equal("Moved", (await Account.GetUser(target.Id)).LastName);
         Assert.Equal("User Not Found!", await Post("/account/updateuser", new() { ["Id"] = "none", ["LastName"] = "X" }));
 
-        var user = await app.SignIn("User");
         Assert.Equal(HttpStatusCode.Redirect, (await user.GetAsync("/account/getusers")).StatusCode);
         Assert.Equal(HttpStatusCode.Redirect, (await AppFixture.PostForm(user, "/account/index", "/account/removeuser", new() { ["Id"] = target.Id })).StatusCode);
 

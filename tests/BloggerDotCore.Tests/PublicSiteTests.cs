@@ -80,11 +80,11 @@ public class PublicSiteTests(AppFixture app)
     [Fact]
     public async Task CommentIsStoredAndShownOnThePostAndOneOnAMissingPostGoesToError()
     {
-        var post = await NewPost("Talk " + Unique(), "talk");
+        var post = await NewPost("Talk " + Unique(), "talk show");
         var client = app.Browser();
 
         var response = await Post(client, post, "/home/postcomment", new() { ["PostId"] = post.PostId, ["Name"] = "Ann", ["Content"] = "Nice one" });
-        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal(Link(post), response.Headers.Location.OriginalString);
         var page = await client.GetStringAsync(response.Headers.Location);
         Assert.Contains("Comments (1)", page);
         Assert.Contains("Nice one", page);
@@ -165,11 +165,13 @@ public class PublicSiteTests(AppFixture app)
             { new ByteArrayContent(new byte[] { 1, 2, 3 }), "Files", name },
             { new StringContent("Album1"), "Album" },
             { new StringContent("Artist1"), "Artist" },
-            { new StringContent("2024-01-02"), "ReleasedDate" }
+            { new StringContent("2024-01-02"), "ReleasedDate" },
+            { new ByteArrayContent(new byte[] { 9, 8, 7 }), "File", "cover.png" }
         };
         Assert.Equal("success", await (await client.PostAsync("/home/uploadfile", form)).Content.ReadAsStringAsync());
         Assert.True(File.Exists(Path.Combine(media, name)));
         Assert.Contains("Album1", File.ReadAllText(Path.Combine(media, name + ".meta.json")));
+        Assert.Contains("\"Poster\":\"CQgH\"", File.ReadAllText(Path.Combine(media, name + ".meta.json")));
 
         var none = new MultipartFormDataContent { { new StringContent(token), "__NorridexStreamRequestVerificationToken" } };
         Assert.Equal("no file seleted", await (await client.PostAsync("/home/uploadfile", none)).Content.ReadAsStringAsync());

@@ -10,7 +10,7 @@ public class ThemesWidgetsTests(AppFixture app)
 {
     string HomeView(string name) => Path.Combine(app.Root, "Views", "Home", name + ".cshtml");
 
-    static async Task<string> Upload(HttpClient admin, string fileName, params (string Name, string Text)[] files)
+    static async Task<string> Upload(HttpClient client, string fileName, params (string Name, string Text)[] files)
     {
         var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
@@ -18,10 +18,10 @@ public class ThemesWidgetsTests(AppFixture app)
                 using (var writer = new StreamWriter(archive.CreateEntry(name).Open())) writer.Write(text);
         var form = new MultipartFormDataContent
         {
-            { new StringContent(AppFixture.Token(await admin.GetStringAsync("/admin/newtheme"))), "__NorridexStreamRequestVerificationToken" },
+            { new StringContent(AppFixture.Token(await client.GetStringAsync("/admin/addmedia"))), "__NorridexStreamRequestVerificationToken" },
             { new ByteArrayContent(zip.ToArray()), "File", fileName }
         };
-        return await (await admin.PostAsync("/admin/addtheme", form)).Content.ReadAsStringAsync();
+        return await (await client.PostAsync("/admin/addtheme", form)).Content.ReadAsStringAsync();
     }
 
     // The single argument of the hub's reply.
@@ -46,12 +46,16 @@ public class ThemesWidgetsTests(AppFixture app)
     }
 
     [Fact]
-    public async Task AddThemeRefusesTheNameAdmin()
+    public async Task AddThemeRefusesTheNameAdminAndAnAuthor()
     {
         var admin = await app.SignIn("Admin");
         var refused = "your file extension must be in .zip and the file name must not equal to admin";
         Assert.Equal(refused, await Upload(admin, "Admin.zip", ("Error.cshtml", "x")));
         Assert.False(Directory.Exists(Path.Combine(app.Root, "Themes", "Admin")));
+
+        var name = "thm" + Unique();
+        await Upload(await app.SignIn("Author"), name + ".zip", ("Error.cshtml", "x"));
+        Assert.False(Directory.Exists(Path.Combine(app.Root, "Themes", name)));
     }
 
     [Fact]
@@ -66,6 +70,7 @@ public class ThemesWidgetsTests(AppFixture app)
         Assert.Equal("saved " + name, (await ReplyOf<Template>(hub, "Theme", "GetTheme", name, "INDEX")).Content);
         // Empty content and a missing file are reported, not thrown.
         Assert.False(await ReplyOf<bool>(hub, "Update", "UpdateTheme", "index", name, ""));
+        Assert.Equal("saved " + name, (await ReplyOf<Template>(hub, "Theme", "GetTheme", name, "index")).Content);
         Assert.Null(await ReplyOf<Template>(hub, "Theme", "GetTheme", name, "nosuch"));
     }
 
@@ -82,6 +87,8 @@ public class ThemesWidgetsTests(AppFixture app)
             Assert.Equal("<h1>before</h1>", (await ReplyOf<Template>(hub, "Theme", "GetTemplate", name)).Content);
             Assert.True(await ReplyOf<bool>(hub, "Update", "UpdateTemplate", name, $"<h1>after {name}</h1>"));
             Assert.Contains($"<h1>after {name}</h1>", await app.Browser().GetStringAsync("/" + name));
+            Assert.False(await ReplyOf<bool>(hub, "Update", "UpdateTemplate", name, ""));
+            Assert.Equal($"<h1>after {name}</h1>", File.ReadAllText(HomeView(name)));
             Assert.False(await ReplyOf<bool>(hub, "Update", "UpdateTemplate", "nosuch" + name, "x"));
         }
         finally { File.Delete(HomeView(name)); }

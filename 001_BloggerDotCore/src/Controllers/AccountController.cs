@@ -102,8 +102,8 @@ namespace BloggerDotCore.Controllers
 
                 if (identity.IPAddress != null)
                 {
-                    // require confirmation
-                    if (register.Verify == true)
+                    // require confirmation; only an Admin may leave it out
+                    if (register.Verify == true || !User.IsInRole("Admin"))
                     {
                         await Account.Register(identity, out IList<string> Error);
 
@@ -143,7 +143,7 @@ namespace BloggerDotCore.Controllers
                         if (Error == null)
                         {
 
-                            if (register.ReturnUrl != null)
+                            if (register.ReturnUrl != null && Url.IsLocalUrl($"/{register.ReturnUrl}"))
                             {
                                 return Redirect($"/{register.ReturnUrl}");
                             }
@@ -210,7 +210,7 @@ namespace BloggerDotCore.Controllers
 
                     if (identity.IPAddress != null)
                     {
-                        if (register.Verify == true)
+                        if (register.Verify == true || !User.IsInRole("Admin"))
                         {
                             await Account.Register(identity, out IList<string> errors);
                             if (errors == null)
@@ -349,8 +349,11 @@ namespace BloggerDotCore.Controllers
                 else
                     ReturnUrl = "/";
 
+                if (!Url.IsLocalUrl(ReturnUrl))
+                    ReturnUrl = "/";
+
                 // validate login
-                if (login != null)
+                if (login != null && login.UserName != null)
                 {
 
                     var validate = false;
@@ -459,7 +462,7 @@ namespace BloggerDotCore.Controllers
             catch (Exception ex)
             {
 
-                if (login.UserName.Trim().Equals("SiteKeeper"))
+                if (login?.UserName?.Trim().Equals("SiteKeeper") == true)
                 {
                     ModelState.AddModelError(string.Empty, ex.Message);
                 }
@@ -581,17 +584,20 @@ namespace BloggerDotCore.Controllers
             AddForgery();
             WidgetMemoryCache.AddTitle($"{ConfigurationService["Title"]} - Update Profile").Wait();
 
-            if (userAccount != null)
+            // an account is changed by its owner or by an Admin
+            if (userAccount != null && await Account.GetUser(userAccount.Id) is UserIdentity user
+                && (User.IsInRole("Admin") || user.UserName == User.Identity.Name))
             {
-
-                var user = await Account.GetUser(userAccount.Id);
 
                 user.Email = userAccount.Email;
 
                 await Account.EditProfile(user, out IList<string> Error);
 
-                return Redirect("/admin");
-
+                if (Error == null)
+                {
+                    return Redirect("/admin");
+                }
+                ModelState.AddModelError(string.Empty, Error.ToString<string>());
             }
             else
             {
@@ -629,7 +635,11 @@ namespace BloggerDotCore.Controllers
 
                     await Account.EditProfile(user, out IList<string> Error);
 
-                    return Redirect(userAccount.ReturnUrl ?? "/");
+                    if (Error == null)
+                    {
+                        return Redirect(userAccount.ReturnUrl ?? "/");
+                    }
+                    ModelState.AddModelError(string.Empty, Error.ToString<string>());
 
                 }
                 else

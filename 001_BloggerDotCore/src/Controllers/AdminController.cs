@@ -139,6 +139,7 @@ namespace BloggerDotCore.Controllers
             return View();
         }
         [HttpPost]
+        [Authorize(Roles = "Admin")]
         [Route("/admin/addtheme", Name = "addtheme")]
         public async Task<string> AddTheme([Bind("File")] UploadFile uploadFile)
         {
@@ -431,7 +432,7 @@ namespace BloggerDotCore.Controllers
                         foreach (var f in addMedia.Files)
                         {
                             string fileName = f.FileName;
-                            Stream file = f.OpenReadStream();
+                            using Stream file = f.OpenReadStream();
                             if (!string.IsNullOrEmpty(addMedia.Album) &&
                                 !string.IsNullOrEmpty(addMedia.Artist)
                                 && !string.IsNullOrEmpty(addMedia.ReleasedDate))
@@ -445,7 +446,8 @@ namespace BloggerDotCore.Controllers
 
                                 if (addMedia.File != null && FileModel.FileType(addMedia.File.FileName) == "Image")
                                 {
-                                    fileMeta.Poster = ImageExtension.ConvertToImageBase64(ImageExtension.GetByteImage(addMedia.File.OpenReadStream()));
+                                    using Stream poster = addMedia.File.OpenReadStream();
+                                    fileMeta.Poster = ImageExtension.ConvertToImageBase64(ImageExtension.GetByteImage(poster));
 
                                 }
 

@@ -53,7 +53,7 @@ namespace BloggerDotCore.Controllers
             WidgetMemoryCache.AddToken(requestToken).Wait();
         }
 
-        private async void LoadData()
+        private async Task LoadData()
         {
             var PostData = await Client?.GetPublishPosts(150);
             var PageData = await Client?.GetPublishPages(150);
@@ -68,7 +68,7 @@ namespace BloggerDotCore.Controllers
         {
             try
             {
-                LoadData();
+                await LoadData();
 
                 await WidgetMemoryCache.AddKeyword(Configuration["Keywords"].ToString());
                 await WidgetMemoryCache.AddTitle(Configuration["Title"].ToString());
@@ -93,7 +93,7 @@ namespace BloggerDotCore.Controllers
         {
             try
             {
-                LoadData(); 
+                await LoadData();
 
                 var _PageNumber = await Client?.GetPageNumber(30, x => x.Post.IsDraft == false);
                 var Pagination = _PageNumber.Take(15);
@@ -123,7 +123,7 @@ namespace BloggerDotCore.Controllers
         {
             try
             {
-                LoadData(); 
+                await LoadData();
 
                 var pageNumber = await Client?.GetPageNumber(30, x => x.Post.IsDraft == false && x.Name.Equals(labelName, System.StringComparison.OrdinalIgnoreCase));
                 var Pagination = pageNumber.Take(15);
@@ -153,7 +153,7 @@ namespace BloggerDotCore.Controllers
         {
             try
             {
-                LoadData();
+                await LoadData();
 
                 var label = await Client.GetPost(LabelName, postId);
 
@@ -184,7 +184,7 @@ namespace BloggerDotCore.Controllers
         {
             try
             {
-                LoadData();
+                await LoadData();
 
                 var _Pagination = await Client?.GetPageNumber(30, x => x.Post.IsDraft == false && x.Name.Equals(labelName, System.StringComparison.OrdinalIgnoreCase));
                 var postBody = await Client?.NextPost(index, 30, x => x.Post.IsDraft == false && x.Name.Equals(labelName, System.StringComparison.OrdinalIgnoreCase));
@@ -212,7 +212,7 @@ namespace BloggerDotCore.Controllers
         {
             try
             {
-                LoadData();
+                await LoadData();
 
                 var page = await Client?.GetPage(PageId);
                 await WidgetMemoryCache.AddPage(page);
@@ -236,7 +236,7 @@ namespace BloggerDotCore.Controllers
         {
             try
             {
-                LoadData(); 
+                await LoadData();
 
                 var pageNumber = await Client?.GetPageNumber(30, x => x.Post.IsDraft == false && x.Name.Equals(labelName, System.StringComparison.OrdinalIgnoreCase));
                 var Pagination = pageNumber.Take(15);
@@ -310,7 +310,7 @@ namespace BloggerDotCore.Controllers
                 var label = await Client.GetPost(postComment.PostId);
                 AddForgery();
 
-                return Redirect(HttpUtility.UrlPathEncode("/" + HttpUtility.UrlEncode(label.Name) + "/" + HttpUtility.UrlEncode(label.Post.Title.StringLength(50)) + "/" + postComment.PostId));
+                return Redirect(HttpUtility.UrlPathEncode("/" + System.Uri.EscapeDataString(label.Name) + "/" + System.Uri.EscapeDataString(label.Post.Title.StringLength(50)) + "/" + postComment.PostId));
             }
             catch
             {
@@ -383,7 +383,7 @@ namespace BloggerDotCore.Controllers
             {
                 Client.ApplyCustomView(fileName).Wait();
 
-                LoadData();
+                await LoadData();
 
                 var _PageNumber = await Client?.GetPageNumber(30, x => x.Post.IsDraft == false);
                 var Pagination = _PageNumber.Take(20);
@@ -415,7 +415,7 @@ namespace BloggerDotCore.Controllers
             {
                 Client.ApplyDordView(fileName).Wait();
 
-                LoadData();
+                await LoadData();
 
                 var _PageNumber = await Client?.GetPageNumber(30, x => x.Post.IsDraft == false);
                 var Pagination = _PageNumber.Take(15);
@@ -458,7 +458,7 @@ namespace BloggerDotCore.Controllers
                             {
                                 continue;
                             }
-                            Stream stream = file.OpenReadStream();
+                            using Stream stream = file.OpenReadStream();
 
                             if (!string.IsNullOrEmpty(addMedia.Album) && !string.IsNullOrEmpty(addMedia.Artist) && !string.IsNullOrEmpty(addMedia.ReleasedDate))
                             {
@@ -472,7 +472,8 @@ namespace BloggerDotCore.Controllers
 
                                 if (addMedia.File != null && FileModel.FileType(addMedia.File.FileName) == "Image")
                                 {
-                                    fileMeta.Poster = ImageExtension.ConvertToImageBase64(addMedia.File.OpenReadStream().GetByteImage());
+                                    using Stream poster = addMedia.File.OpenReadStream();
+                                    fileMeta.Poster = ImageExtension.ConvertToImageBase64(poster.GetByteImage());
                                 }
 
                                 await Admin.AddMedia(stream, filename, file.Length, fileMeta);

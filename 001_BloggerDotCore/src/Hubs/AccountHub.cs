@@ -92,9 +92,9 @@ namespace BloggerDotCore.Hubs
                     {
                         await AccountService.DeletProfile(item, out IList<string> Errors);
                         if (Errors == null)
-                        { isDeleted = true; }
+                        { isDeleted = Error == string.Empty; }
                         else
-                        { Error = Errors.ToString<string>(); }
+                        { isDeleted = false; Error = (Error + " " + Errors.ToString<string>()).Trim(); }
                     }
                 }
                 catch

@@ -22,8 +22,7 @@ namespace BloggerDotCore.Hubs
         [HubMethodName("UpdateTheme")]
         public async Task UpdateTheme(string fileName, string themesName, string Content)
         {
-            // An empty Content still reaches Admin.UpdateTheme; the caller gets false, whatever
-            // the write did.
+            // An empty Content is not written; the caller gets false.
             bool isUpdated = true;
             if (string.IsNullOrEmpty(Content))
             {
@@ -31,7 +30,10 @@ namespace BloggerDotCore.Hubs
             }
             try
             {
-                await Admin.UpdateTheme(fileName, themesName, Content);
+                if (isUpdated)
+                {
+                    await Admin.UpdateTheme(fileName, themesName, Content);
+                }
             }
             catch { isUpdated = false; }
             // The caller always gets one reply; a thrown error becomes false, never a hub error.
@@ -41,14 +43,17 @@ namespace BloggerDotCore.Hubs
         public async Task UpdateTemplate(string fileName, string Content)
         {
             bool isUpdated = true;
-            // As with themes, empty Content is still written but reported as failed.
+            // As with themes, empty Content is not written and is reported as failed.
             if (string.IsNullOrEmpty(Content))
             {
                 isUpdated = false;
             }
             try
             {
-                await Admin.UpdateTemplate(fileName, Content);
+                if (isUpdated)
+                {
+                    await Admin.UpdateTemplate(fileName, Content);
+                }
             }
             catch { isUpdated = false; }
             await Clients.Caller.Update(isUpdated);
