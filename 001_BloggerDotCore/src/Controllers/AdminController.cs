@@ -155,10 +155,10 @@ namespace BloggerDotCore.Controllers
                     {
                         if (file.Length <= 2147483647)
                         {
-                            string exe = Path.GetExtension(file.FileName);
+                            string extension = Path.GetExtension(file.FileName);
                             string name = Path.GetFileNameWithoutExtension(file.FileName);
 
-                            if (exe == ".zip" && !name.Equals("admin", StringComparison.OrdinalIgnoreCase))
+                            if (extension == ".zip" && !name.Equals("admin", StringComparison.OrdinalIgnoreCase))
                             {
                                 using (var fileStream = file.OpenReadStream())
                                 {                                 
@@ -307,8 +307,8 @@ namespace BloggerDotCore.Controllers
 
                                 string ext = file.ContentType.Split('/')[1];
                                 newFile.Extension = ext;
-                                string n = Path.GetRandomFileName() + "." + ext;
-                                var fileName = await Admin.AddMediaFileName(fileStream, n, file.Length, null);
+                                string randomName = Path.GetRandomFileName() + "." + ext;
+                                var fileName = await Admin.AddMediaFileName(fileStream, randomName, file.Length, null);
 
                                 newFile.FilePath = SiteUrl + fileName;
                                 newFile.Type = FileModel.FileType(SiteUrl + fileName);
@@ -429,10 +429,10 @@ namespace BloggerDotCore.Controllers
                 {
                     if (addMedia.Files.Count() > 0)
                     {
-                        foreach (var f in addMedia.Files)
+                        foreach (var file in addMedia.Files)
                         {
-                            string fileName = f.FileName;
-                            using Stream file = f.OpenReadStream();
+                            string fileName = file.FileName;
+                            using Stream stream = file.OpenReadStream();
                             if (!string.IsNullOrEmpty(addMedia.Album) &&
                                 !string.IsNullOrEmpty(addMedia.Artist)
                                 && !string.IsNullOrEmpty(addMedia.ReleasedDate))
@@ -451,12 +451,12 @@ namespace BloggerDotCore.Controllers
 
                                 }
 
-                                await Admin.AddMedia(file, fileName, f.Length, fileMeta);
+                                await Admin.AddMedia(stream, fileName, file.Length, fileMeta);
                             }
                             else
                             {
 
-                                await Admin.AddMedia(file, fileName, f.Length, null);
+                                await Admin.AddMedia(stream, fileName, file.Length, null);
                             }
                         }
                         message = ("success");

@@ -389,14 +389,14 @@ namespace BloggerDotCore.Hubs
         /// <summary>
         /// The port is stored as the raw string, while EnableFreeMail stores ports as integers.
         /// </summary>
-        public async Task AddSmtpPort(string values)
+        public async Task AddSmtpPort(string value)
 
         {
             bool isAdded = false;
           
             try
             {
-                await Configuration.Add("SmtpSetup:Port", values);
+                await Configuration.Add("SmtpSetup:Port", value);
                 isAdded = true;
             }
             catch {
@@ -468,14 +468,14 @@ namespace BloggerDotCore.Hubs
             await Clients.Caller.SmtpHostAdded(isAdded);
         }
        
-        public async Task AddImapPort(string values)
+        public async Task AddImapPort(string value)
 
         {
             bool isAdded = false;
           
             try
             {
-                await Configuration.Add("ImapSetup:Port", values);
+                await Configuration.Add("ImapSetup:Port", value);
                 isAdded = true;
             }
             catch {
@@ -501,16 +501,14 @@ namespace BloggerDotCore.Hubs
             await Clients.Caller.ImapHostAdded(isAdded);
         }
      
-        public async Task AddFacebook(string facebookPageId, string facebookUserId)
+        public async Task AddFacebook(string facebookPageId, string facebookUserAccessToken)
         {
             bool isAdded = false;
             
             try
             {
                 await Configuration.Add("FacebookPageId", facebookPageId);
-                // The second argument is stored under the user access token key, even though the
-                // parameter is named facebookUserId.
-                await Configuration.Add("FacebookUserAccessToken", facebookUserId);
+                await Configuration.Add("FacebookUserAccessToken", facebookUserAccessToken);
                 isAdded = true;
             }
             catch {
@@ -611,7 +609,7 @@ namespace BloggerDotCore.Hubs
         public async Task Get()
         {
             IEnumerable<UserIdentity> Profiles = new List<UserIdentity>();
-            bool isDOne = true;
+            bool isDone = true;
             string Error = string.Empty;
             try { 
             var profiles = await AccountService.GetUsers();
@@ -621,12 +619,12 @@ namespace BloggerDotCore.Hubs
             }
             catch
             {
-                isDOne = false;
+                isDone = false;
                 Error = "connection failed. please connect to internet";
             }
             // The second argument is the first profile's Names, or an empty string when no
             // profiles match.
-            await Clients.Caller.GetUsers(Profiles, Profiles.FirstOrDefault() != null ? Profiles.FirstOrDefault().Names : "", Profiles.Count(), isDOne,Error);
+            await Clients.Caller.GetUsers(Profiles, Profiles.FirstOrDefault() != null ? Profiles.FirstOrDefault().Names : "", Profiles.Count(), isDone,Error);
         }
 
         public async Task ResendEmailCode(string email,string firstName,string lastName)
