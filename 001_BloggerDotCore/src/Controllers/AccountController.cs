@@ -233,9 +233,7 @@ namespace BloggerDotCore.Controllers
                             else
                             {
 
-                                var error = errors.ToString<string>();
-
-                                result = error;
+                                result = errors.ToString<string>();
                             }
                         }
                         else
@@ -249,9 +247,7 @@ namespace BloggerDotCore.Controllers
                             else
                             {
 
-                                var _errors = error.ToString<string>();
-
-                                result = _errors;
+                                result = error.ToString<string>();
                             }
                         }
                     }
@@ -732,9 +728,7 @@ namespace BloggerDotCore.Controllers
                 else
                 {
 
-                    var error = Error.ToString<string>();
-
-                    result = error;
+                    result = Error.ToString<string>();
                 }
             }
             else

@@ -153,7 +153,7 @@ namespace BloggerDotCore.Controllers
 
                     if (file!=null)
                     {
-                        if (file.Length <= 2147483647)
+                        if (file.Length <= int.MaxValue)
                         {
                             string extension = Path.GetExtension(file.FileName);
                             string name = Path.GetFileNameWithoutExtension(file.FileName);
@@ -164,33 +164,33 @@ namespace BloggerDotCore.Controllers
                                 {                                 
                                     var fileName = file.FileName;
                                     await Admin.AddTemplate(fileStream, fileName);                                    
-                                    message = ("success");
+                                    message = "success";
                                 }
                             }
                             else
                             {
-                                message = ("your file extension must be in .zip and the file name must not equal to admin");
+                                message = "your file extension must be in .zip and the file name must not equal to admin";
                             }
                         }
                         else
                         {
-                            message = ("file is to big, the maximum file to upload is 15GB");
+                            message = "file is to big, the maximum file to upload is 15GB";
                         }
                     }
                     else
                     {
-                        message = ("no file seleted");
+                        message = "no file seleted";
                     }
 
                 }
                 else
                 {
-                    message = ("no file seleted");
+                    message = "no file seleted";
                 }
             }
             catch (Exception ex)
             {
-                message = (ex.Message);
+                message = ex.Message;
 
             }
             return message;
@@ -459,22 +459,22 @@ namespace BloggerDotCore.Controllers
                                 await Admin.AddMedia(stream, fileName, file.Length, null);
                             }
                         }
-                        message = ("success");
+                        message = "success";
                     }
                     else
                     {
-                        message = ("no file seleted");
+                        message = "no file seleted";
                     }
 
                 }
                 else
                 {
-                    message = ("no file seleted");
+                    message = "no file seleted";
                 }
             }
             catch (Exception ex)
             {
-                message = (ex.Message);
+                message = ex.Message;
 
             }
             return message;

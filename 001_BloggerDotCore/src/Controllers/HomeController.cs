@@ -157,7 +157,7 @@ namespace BloggerDotCore.Controllers
 
                 var label = await Client.GetPost(LabelName, postId);
 
-                var commentCount = ((await Client.GetComments(postId)).Count());
+                var commentCount = (await Client.GetComments(postId)).Count();
                 var commentData = await Client.GetComments(postId);
 
                 await WidgetMemoryCache.AddLabelName(LabelName);

@@ -41,7 +41,7 @@ namespace BloggerDotCore.Hubs
             Reader reader = new();
             try
             {
-                reader.Result = await (Task<IEnumerable<object>>)DbContext.ExecuteQueryReader(query, values);
+                reader.Result = await DbContext.ExecuteQueryReader(query, values);
             }
             catch (Exception ex)
             {
@@ -78,7 +78,7 @@ namespace BloggerDotCore.Hubs
             Reader reader = new();
             try
             {
-                reader.Result = await (Task<IEnumerable<object>>)DbContext.ExecuteQueryReader(query, values);
+                reader.Result = await DbContext.ExecuteQueryReader(query, values);
                 reader.TableName = TableName;
             }
             catch (Exception ex)

@@ -191,8 +191,7 @@ namespace BloggerDotCore.Hubs
             string error = string.Empty;
             try
             {
-                var viewPost = await Admin.GetPublishPost();
-                posts = viewPost;
+                posts = await Admin.GetPublishPost();
                
             }
             catch
@@ -215,8 +214,7 @@ namespace BloggerDotCore.Hubs
             string error = string.Empty;
             try
             {
-                var viewPost = await Admin.GetUnPublishPost();
-                posts = viewPost;
+                posts = await Admin.GetUnPublishPost();
 
             }
             catch
@@ -233,8 +231,7 @@ namespace BloggerDotCore.Hubs
             string error = string.Empty;
             try
             {
-                var viewPost = await Admin.GetAllPost();
-                posts = viewPost;
+                posts = await Admin.GetAllPost();
 
             }
             catch 
@@ -251,8 +248,7 @@ namespace BloggerDotCore.Hubs
             string error = string.Empty;
             try
             {
-                var viewPost = await Admin.GetPostByDate(Date);
-                posts = viewPost;
+                posts = await Admin.GetPostByDate(Date);
 
             }
             catch
@@ -270,8 +266,7 @@ namespace BloggerDotCore.Hubs
             string error = string.Empty;
             try
             {
-                var viewPost = await Admin.GetPostByName(Title);
-                posts = viewPost;
+                posts = await Admin.GetPostByName(Title);
 
             }
             catch 

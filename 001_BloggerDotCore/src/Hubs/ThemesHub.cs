@@ -65,8 +65,7 @@ namespace BloggerDotCore.Hubs
             Template response = new();
             try
             {
-                Template theme = await Admin.GetTemplate(fileName);
-                response = theme;
+                response = await Admin.GetTemplate(fileName);
             }
             catch { response = null; }
             await Clients.Caller.Theme(response);
@@ -77,8 +76,7 @@ namespace BloggerDotCore.Hubs
             Template response = new();
             try
             {
-                Template theme = await Admin.GetTheme(themeName, fileName);
-                response = theme;
+                response = await Admin.GetTheme(themeName, fileName);
             }
             catch { response = null; }
             await Clients.Caller.Theme(response);
@@ -90,8 +88,7 @@ namespace BloggerDotCore.Hubs
             IEnumerable<Template> response = new List<Template>();
             try
             {
-                IEnumerable<Template> themes = await Admin.GetThemes();
-                response = themes;
+                response = await Admin.GetThemes();
             }
             catch { response = null; }
             // Newest first, ordered by DateTime.
