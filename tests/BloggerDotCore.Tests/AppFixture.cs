@@ -29,7 +29,7 @@ public class AppFixture : WebApplicationFactory<Startup>
     {
         var repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile()), "..", ".."));
         Root = Path.Combine(Path.GetTempPath(), "blog-tests-" + Guid.NewGuid().ToString("N"));
-        Copy(Path.Combine(repo, "001_BloggerDotCore", "src"), Root);
+        Copy(Path.Combine(repo, "src", "BloggerDotCore"), Root);
         MailDir = Path.Combine(Root, "mails");
         int http = FreePort(), smtp = FreePort();
         var services = Directory.GetFiles(Path.Combine(repo, "stubs", "Services", "bin"), "Services.dll", SearchOption.AllDirectories).First();
